@@ -469,7 +469,7 @@ internal sealed class ConsoleDriver
             if (r.Anim.GetCurrentAnimatorStateInfo(0).IsName("Aborted")) Log("MISSILE " + r.T.name.Substring(3) + " ABORTED");
             else
             {
-                var pos = r.Point.position + r.Mod.localPosition;
+                var pos = r.Mod.position;
                 _booms.Add((pos, Time.time));
                 Log("DETONATION " + Bearing(pos));
             }

@@ -115,6 +115,7 @@ namespace UnityEngine
             p?.Kids.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
+        public Transform root => parent == null ? this : parent.root;
         public int childCount => Kids.Count;
         public Transform GetChild(int i) => Kids[i];
         public Transform Find(string path)
