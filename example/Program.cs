@@ -62,18 +62,29 @@ Player.LeftHand.transform.position = Find(mk4, "DoorHandleL").position;
 Player.LeftController.Grip = 1f;
 Engine.Run(0.2f);
 Player.LeftController.Grip = 0f;
+var truck = mk4.transform;
+// Holds a pedal lightly until the truck stands still.
+void StopWith(Il2CppSLZ.Marrow.BaseController pedal)
+{
+    pedal.Trigger = 0.4f;
+    for (var was = truck.position + Vector3.up; Vector3.Distance(was, truck.position) > 0.002f; Engine.Run(0.05f)) was = truck.position;
+    pedal.Trigger = 0f;
+}
 Player.RightController.Trigger = 1f;
 Engine.Run(3f);
 Player.RightController.Trigger = 0f;
+StopWith(Player.LeftController);
+Console.WriteLine($"drove to {truck.position}");
 Player.LeftController.Trigger = 1f;
-Engine.Run(3f);
+Engine.Run(1.5f);
 Player.LeftController.Trigger = 0f;
+StopWith(Player.RightController);
+Console.WriteLine($"reversed to {truck.position}");
 var tablet = Find(mk4, "ModOverlay_Tablet");
+var tip = Player.RightHand.transform.Find("Tip");
 void Touch(float u, float v)
 {
-    Player.RightHand.transform.position = tablet.TransformPoint(u - 0.5f, v - 0.5f, -0.1f); Engine.Run(0.2f);
-    Player.RightHand.transform.position = tablet.TransformPoint(u - 0.5f, v - 0.5f, 0f); Engine.Run(0.2f);
-    Player.RightHand.transform.position = tablet.TransformPoint(u - 0.5f, v - 0.5f, -0.1f); Engine.Run(0.3f);
+    foreach (var depth in new[] { -0.1f, 0f, -0.1f }) { tip.position = tablet.TransformPoint(u - 0.5f, v - 0.5f, depth); Engine.Run(0.2f); }
 }
 Touch(45 / 540f, 227 / 300f);    // HEAD
 Touch(405 / 540f, 32 / 300f);    // DEPLOY

@@ -98,6 +98,7 @@ public static class Crates
         pelvis.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.4f, 1.6f, 0.3f);
         var av = Node(root, "Avatar").gameObject.AddComponent<Avatar>();
         av.animator = av.gameObject.AddComponent<Animator>();
+        rm.avatar = av;
         Player.RigManager = rm;
         Player.Head = Node(root, "Head", 0, 1.7f, 0);
         Player.LeftHand = Node(root, "Hand_L", -0.3f, 1.2f, 0.3f).gameObject.AddComponent<Hand>();
