@@ -53,8 +53,9 @@ internal sealed class FollowBrain
 			}
 			else
 				brake = Mathf.Clamp01((sim.Speed - want) * 0.5f);
-			// Anyone standing in the lane ahead, out to the stopping distance, holds it.
-			float ahead = sim.S.FrontBumper + 2f + Mathf.Max(0f, sim.Speed) * 1.5f;
+			// Anyone standing in the lane ahead, out to the braking distance, holds it; the leader is one of them, but
+			// the easing to the gap keeps the truck from reaching that far.
+			float ahead = sim.S.FrontBumper + 2f + sim.Speed * sim.Speed / 10f;
 			foreach (Vector3 p in people)
 			{
 				Vector3 local = Quaternion.Inverse(heading) * (p - sim.Pos);

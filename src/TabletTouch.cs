@@ -44,10 +44,11 @@ internal sealed class TabletTouch
 			_down[hand] = false;
 			return "";
 		}
-		// One touch presses once: the finger must draw back before it counts again.
-		if (_down[hand]) return "";
+		// One touch presses once: the finger must draw back before it counts again. A touch during the lockout
+		// still presses once the lockout is over.
+		if (_down[hand] || now < _until) return "";
 		_down[hand] = true;
-		if (under == "" || now < _until) return "";
+		if (under == "") return "";
 		_until = now + Lockout;
 		return under;
 	}

@@ -16,7 +16,7 @@ namespace SkyGuard.Tests;
 // Each test starts from an empty scene with the ground, spawns its crates and starts the mod as the loader does.
 public abstract class ModTest : IDisposable
 {
-    protected ModTest() { Engine.Reset(); Lobby.Reset(); Notifier.Shown.Clear(); Trucks.Said = ""; Crates.Ground(); }
+    protected ModTest() { Engine.Reset(); Lobby.Reset(); Notifier.Shown.Clear(); Trucks.Said = ""; Trucks.SaidUntil = 0f; Crates.Ground(); }
     public void Dispose() => Engine.Reset();
 
     protected static void Start(bool smooth = true)
