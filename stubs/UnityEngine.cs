@@ -136,8 +136,8 @@ namespace UnityEngine
             get => parent == null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -181,11 +181,7 @@ namespace UnityEngine
         private bool _own;
         public Material sharedMaterial;
         // As in the engine, the first read gives this renderer a copy of its own.
-        public Material material
-        {
-            get { if (!_own) { sharedMaterial = new Material(sharedMaterial); _own = true; } return sharedMaterial; }
-            set { sharedMaterial = value; _own = true; }
-        }
+        public Material material { get { if (!_own) { sharedMaterial = new Material(sharedMaterial); _own = true; } return sharedMaterial; } }
     }
     public sealed class MeshRenderer : Renderer { }
 

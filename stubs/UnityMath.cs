@@ -77,7 +77,6 @@ public struct Quaternion
 
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
     public Vector3 eulerAngles
     {
@@ -136,12 +135,11 @@ public struct Quaternion
 
 public static class Mathf
 {
-    public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
+    public const float Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Exp(float f) => MathF.Exp(f);
     public static float Abs(float f) => MathF.Abs(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -153,7 +151,6 @@ public static class Mathf
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
     public static float MoveTowards(float a, float b, float d) => MathF.Abs(b - a) <= d ? b : a + MathF.Sign(b - a) * d;
 }

@@ -269,6 +269,7 @@ public class TruckTests : ModTest
         Assert.True(Vector3.Distance(radar.transform.position, ahead) < 0.05f, $"at {radar.transform.position}, sent {ahead}");
         Assert.True(On(radar, "Gate_Head") && On(radar, "Gate_Tail"));
         Assert.Equal((TruckMode.Manual, (byte)1), (truck.Mode, truck.Driver));
+        Assert.Equal(1, Lobby.OwnerOf(Lobby.IdOf(radar.transform)));
     }
 
     [Fact]
