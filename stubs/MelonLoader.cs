@@ -10,7 +10,6 @@ namespace MelonLoader;
 
 public abstract class MelonMod
 {
-    public MelonInfoAttribute Info { get; internal set; }
     public virtual void OnInitializeMelon() { }
     public virtual void OnUpdate() { }
     public virtual void OnFixedUpdate() { }
@@ -62,7 +61,6 @@ public static class Loader
         var info = assembly.GetCustomAttribute<MelonInfoAttribute>() ?? throw new InvalidOperationException("no MelonInfo");
         if (assembly.GetCustomAttribute<MelonGameAttribute>() == null) throw new InvalidOperationException("no MelonGame");
         var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-        mod.Info = info;
         MelonLogger.Msg($"Loading {info.Name} v{info.Version} by {info.Author}");
         mod.OnInitializeMelon();
         Engine.FixedUpdating += mod.OnFixedUpdate;
