@@ -263,7 +263,7 @@ internal sealed class ConsoleDriver
             }
 
             // DRUM: the signed knob turn maps onto the range.
-            var q = Quaternion.Inverse(Quaternion.identity) * _knobRange.localRotation;
+            var q = Quaternion.Inverse(_knobRest) * _knobRange.localRotation;
             q.ToAngleAxis(out float ang, out Vector3 ax);
             if (ang > 180f) ang -= 360f;
             float dev = ang * Mathf.Sign(ax.z);

@@ -109,6 +109,17 @@ public class ConsoleTests : ModTest
         _a.SetInteger("Range", 4);
         Engine.Run(0.2f);
         Assert.Equal(2000f, marker.position.z, 0);
+
+        // A knob mounted on a sloped panel reads its turn from its own rest pose.
+        var sloped = Crates.Launcher(new Vector3(100, 0, 0), false);
+        var knob = Find(sloped, "Knob_RANGE");
+        knob.localRotation = Quaternion.Euler(-60, 0, 0);
+        SkyGuardMod.PrefSmooth.Value = true;
+        Engine.Run(0.2f);
+        Assert.Equal(1600f, Find(sloped, "Marker").position.z, 0);
+        knob.localRotation = Quaternion.Euler(-60, 0, 0) * Quaternion.Euler(0, 0, -135);
+        Engine.Run(0.2f);
+        Assert.Equal(3000f, Find(sloped, "Marker").position.z, 0);
     }
 
     [Fact]
