@@ -19,7 +19,7 @@ internal sealed class ConsoleDriver
 
     public readonly Transform Root;
 
-    private readonly Animator _a, _con;
+    private readonly Animator _anim, _con;
     private readonly Transform _turret, _box, _stickL, _stickR, _knobRange, _manual;
     private readonly Transform _ghostCam, _ghostPip, _aimGate, _aimMode, _mastMode, _mastCam;
     private readonly Transform _clearCap, _videoCap, _radarSweep;
@@ -57,14 +57,14 @@ internal sealed class ConsoleDriver
     }
 
     public bool Gone => Root == null || !Root.gameObject.activeInHierarchy;
-    private Vector3 _pivot => _turret.position;
+    private Vector3 Pivot => _turret.position;
     private Truck? _radarTruck;
     private float _nextLink;
 
     public ConsoleDriver(Transform root)
     {
         Root = root;
-        _a = root.GetComponent<Animator>();
+        _anim = root.GetComponent<Animator>();
         _con = root.Find("Console").GetComponent<Animator>();
         _turret = Deep("Turret"); _box = Deep("Patriot_Box");
         _stickL = Deep("Stick_L"); _stickR = Deep("Stick_R");
@@ -105,7 +105,7 @@ internal sealed class ConsoleDriver
             _capFollow = Deep("Btn4_FOLLOW").Find("Cap");
             _capPark = Deep("Btn4_PARK").Find("Cap");
             _truck = new Canvas(Deep("ModOverlay_Truck"), 220, 110, true);
-            _craneLayer = _a.GetLayerIndex("Crane");
+            _craneLayer = _anim.GetLayerIndex("Crane");
 
             // Collect every camera except those under CamFeeds.
             var feeds = root.Find("CamFeeds");
@@ -203,7 +203,7 @@ internal sealed class ConsoleDriver
         // Setting _tpAt to -1 forces a fresh point on the next call.
         if (Time.time - _tpAt < 0.1f) return _tp;      // cached for 0.1 s
         _tpAt = Time.time;
-        var p = _pivot + Aim() * _rangeM;
+        var p = Pivot + Aim() * _rangeM;
         // The ground cast is centred on launcher height, not pivot height.
         p.y = Root.position.y;
         _tp = Ground(p, out var hit) ? hit : p;
@@ -212,7 +212,7 @@ internal sealed class ConsoleDriver
 
     public void Update()
     {
-        bool power = _a.GetBool("Power");
+        bool power = _anim.GetBool("Power");
         bool frozen = _mk4 && Trucks.IsFrozen(Root);
         var head = BoneLib.Player.Head;
         if (head != null)
@@ -227,7 +227,7 @@ internal sealed class ConsoleDriver
                 // looking.
                 _hideCams = power && !local;
             }
-            _a.SetBool("Near", near);
+            _anim.SetBool("Near", near);
         }
         // While frozen nothing else runs: no tracking, buttons, log or panels.
         if (frozen)
@@ -244,13 +244,13 @@ internal sealed class ConsoleDriver
                 float yawDev = StickAngle(_stickL, _restL, Vector3.up);
                 float tiltDev = StickAngle(_stickR, _restR, Vector3.right);
                 // Zoom 0 gives full speed and zoom 4 gives 8%. Zoom 2 gives 0.54.
-                float slow = Mathf.Lerp(1f, 0.08f, _a.GetInteger("Zoom") / 4f);
+                float slow = Mathf.Lerp(1f, 0.08f, _anim.GetInteger("Zoom") / 4f);
                 // Quadratic, slowed down with zoom.
                 float Curve(float deg) { float x = Mathf.Clamp(deg / SlowBand, -1f, 1f); return x * Mathf.Abs(x) * slow; }
                 // A deflection of 3° or less writes nothing, leaving the parameter at its current
                 // value.
-                if (Mathf.Abs(yawDev) > 3f) _a.SetFloat("PanSpeed", Curve(-yawDev));
-                if (Mathf.Abs(tiltDev) > 3f) _a.SetFloat("TiltSpeed", Curve(-tiltDev));
+                if (Mathf.Abs(yawDev) > 3f) _anim.SetFloat("PanSpeed", Curve(-yawDev));
+                if (Mathf.Abs(tiltDev) > 3f) _anim.SetFloat("TiltSpeed", Curve(-tiltDev));
             }
             else if (_aimMode.gameObject.activeInHierarchy)
             {
@@ -258,8 +258,8 @@ internal sealed class ConsoleDriver
                 float yawDev = StickAngle(_stickL, _restL, Vector3.up);
                 float eleDev = StickAngle(_stickR, _restR, Vector3.right);
                 // Linear here: 21° or more is full speed, and 10.5° gives 0.5.
-                if (Mathf.Abs(yawDev) > 3f) _a.SetFloat("YawSpeed", Mathf.Clamp(-yawDev / SlowBand, -1f, 1f));
-                if (Mathf.Abs(eleDev) > 3f) _a.SetFloat("ElevSpeed", Mathf.Clamp(-eleDev / SlowBand, -1f, 1f));
+                if (Mathf.Abs(yawDev) > 3f) _anim.SetFloat("YawSpeed", Mathf.Clamp(-yawDev / SlowBand, -1f, 1f));
+                if (Mathf.Abs(eleDev) > 3f) _anim.SetFloat("ElevSpeed", Mathf.Clamp(-eleDev / SlowBand, -1f, 1f));
             }
 
             // DRUM: the signed knob turn maps onto the range.
@@ -273,7 +273,7 @@ internal sealed class ConsoleDriver
             _rangeM = Mathf.Lerp(200f, 3000f, Mathf.InverseLerp(YawMax, -135f, dev));
         }
         else
-            _rangeM = RangeBins[Mathf.Clamp(_a.GetInteger("Range"), 0, 5)];
+            _rangeM = RangeBins[Mathf.Clamp(_anim.GetInteger("Range"), 0, 5)];
 
         // Put the manual marker on the target point.
         if (_manual.gameObject.activeSelf && (!_mk4 || Time.time - _tpAt >= 0.1f))
@@ -290,10 +290,10 @@ internal sealed class ConsoleDriver
             int loaded = 0;
             // The last matching ReadyN state on layer 1 wins, and none matching leaves 0.
             // _wasLoaded starts at 4, so nothing is logged at startup.
-            for (int i = 0; i <= 4; i++) if (_a.GetCurrentAnimatorStateInfo(1).IsName("Ready" + i)) loaded = i;
+            for (int i = 0; i <= 4; i++) if (_anim.GetCurrentAnimatorStateInfo(1).IsName("Ready" + i)) loaded = i;
             // While Reloading, _wasLoaded keeps its old count, so RELOADED fires once when the
             // rack reaches 4.
-            if (!_a.GetCurrentAnimatorStateInfo(1).IsName("Reloading"))
+            if (!_anim.GetCurrentAnimatorStateInfo(1).IsName("Reloading"))
             { if (loaded == 4 && _wasLoaded < 4) Log("RELOADED"); _wasLoaded = loaded; }
             // On MK4 each power change repaints BOOTING. StillBooting then holds radar and map
             // until the console reaches On.
@@ -318,7 +318,7 @@ internal sealed class ConsoleDriver
         var drone = World.NearestDrone(Root.position, 3500f);
         if (drone != null)
         {
-            _a.SetBool("DroneUp", true);
+            _anim.SetBool("DroneUp", true);
             _droneT = drone.T;
         }
         else
@@ -328,7 +328,7 @@ internal sealed class ConsoleDriver
         // Panels draw only when powered, near and not hidden. _step advances only then, so each of
         // the five panels refreshes at 4 Hz.
         _next = Time.unscaledTime + 0.05f;   // 20Hz
-        if (!power || !_a.GetBool("Near") || _hideCams) return;
+        if (!power || !_anim.GetBool("Near") || _hideCams) return;
         // One panel per tick.
         switch (_step++ % 5)
         {
@@ -372,7 +372,7 @@ internal sealed class ConsoleDriver
     // Radar and map wait for the console's On state.
     private bool StillBooting => _mk4 && !_con.GetCurrentAnimatorStateInfo(0).IsName("On");
     private static readonly int HashDeployed = Animator.StringToHash("Deployed");
-    private bool CraneIdle => _a.GetCurrentAnimatorStateInfo(_craneLayer).shortNameHash == HashDeployed;
+    private bool CraneIdle => _anim.GetCurrentAnimatorStateInfo(_craneLayer).shortNameHash == HashDeployed;
 
     // ---- RF truck link + console deck buttons ----
     private void TruckButtons()
@@ -550,9 +550,9 @@ internal sealed class ConsoleDriver
     private Transform SelectedCam()
     {
         // LastTube 1..4 maps to rig index 0..3. Out-of-range values clamp.
-        int mine = Mathf.Clamp(_a.GetInteger("LastTube"), 1, 4) - 1;
-        bool flying = _a.GetBool("Flying");
-        int sel = _a.GetInteger("CamSel");
+        int mine = Mathf.Clamp(_anim.GetInteger("LastTube"), 1, 4) - 1;
+        bool flying = _anim.GetBool("Flying");
+        int sel = _anim.GetInteger("CamSel");
         // Nose or chase cameras are used while the last tube's missile is active. Once flying, any
         // selection other than 2 gives the nose camera. With no active missile the switch below
         // applies, and 1 or 2 falls to AUTO.
@@ -563,7 +563,7 @@ internal sealed class ConsoleDriver
         }
         switch (sel)
         {
-            case 3: return _a.GetBool("Manual") ? Deep("TgtManual") : Root.Find("Cams/TgtFixed");
+            case 3: return _anim.GetBool("Manual") ? Deep("TgtManual") : Root.Find("Cams/TgtFixed");
             case 4: return Root.Find("Cams/Overhead");
             case 5: return _ghostCam;                        // DroneGhost's cam
             case 6: return _mastCam;
@@ -721,7 +721,7 @@ internal sealed class ConsoleDriver
             ctx.Ring(cx, cz, 3 + (int)((Time.time - t) * 0.6f), Red);
         }
 
-        if (_a.GetBool("Manual"))
+        if (_anim.GetBool("Manual"))
         {
             var p0 = TargetPoint();
             var p = Root.InverseTransformPoint(p0);
@@ -747,7 +747,7 @@ internal sealed class ConsoleDriver
         int ex = 228;
         c.Text($"{Yaw(),4:0}",  ex, 44, White, 2);
         c.Text($"{Elev(),4:0}", ex, 27, White, 2);
-        if (_a.GetBool("Manual")) c.Text($"EXACT {_rangeM:0} M", 170, 120, Amber, 1);
+        if (_anim.GetBool("Manual")) c.Text($"EXACT {_rangeM:0} M", 170, 120, Amber, 1);
         // Target ground height relative to the launcher, signed.
         c.Text("GROUND " + (TargetPoint().y - Root.position.y).ToString("+0;-0;0") + " M", 170, 105, Grey, 1);
         c.Show();
@@ -770,17 +770,17 @@ internal sealed class ConsoleDriver
         var c = _main;
         c.Clear();
         // The round in flight, else the manual target, else the turret.
-        int sel = Mathf.Clamp(_a.GetInteger("LastTube"), 1, 4) - 1;
-        var p0 = _a.GetBool("Flying") ? _rigs[sel].Missile.position : _a.GetBool("Manual") ? TargetPoint() : _turret.position;
+        int sel = Mathf.Clamp(_anim.GetInteger("LastTube"), 1, 4) - 1;
+        var p0 = _anim.GetBool("Flying") ? _rigs[sel].Missile.position : _anim.GetBool("Manual") ? TargetPoint() : _turret.position;
         // The mast camera overrides the point only while no round is flying.
-        if (_a.GetInteger("CamSel") == 6 && !_a.GetBool("Flying"))
+        if (_anim.GetInteger("CamSel") == 6 && !_anim.GetBool("Flying"))
         {
             float max = 5000f;
             // The mast camera reports no range of its own, so cast along the lens and show where it landed.
             p0 = _mastCam.position + _mastCam.forward * max;
             foreach (var h in Physics.RaycastAll(_mastCam.position, _mastCam.forward, 5000f, -1, QueryTriggerInteraction.Ignore))
                 if (!Ignored(h.collider) && h.distance < max) { max = h.distance; p0 = h.point; }
-            c.Text($"ZOOM {new[] { 1, 2, 5, 10, 20 }[Mathf.Clamp(_a.GetInteger("Zoom"), 0, 4)]}X", 244, 15, Amber, 1);
+            c.Text($"ZOOM {new[] { 1, 2, 5, 10, 20 }[Mathf.Clamp(_anim.GetInteger("Zoom"), 0, 4)]}X", 244, 15, Amber, 1);
         }
         // Range is horizontal in world XZ and altitude is the world height difference.
         float rng = new Vector2(p0.x - Root.position.x, p0.z - Root.position.z).magnitude;
