@@ -9,7 +9,7 @@ namespace SkyGuard;
 // the mod's overlay screens relative to the launcher root.
 internal sealed class ConsoleDriver
 {
-    // ---- scene authority: console-local, independent of crate pose ----
+    // ---- console-local, independent of crate pose ----
     private const float MapHalf = 3400f;
     private const float RadarRange = 4000f;
     private const float Near = 15f;      // browse proximity
@@ -185,8 +185,7 @@ internal sealed class ConsoleDriver
         // The ray starts 1500 m above p and runs 3000 m, covering ±1500 m around its height.
         // RaycastAll returns hits unordered, hence the nearest-distance scan, which yields the
         // highest valid surface.
-        var all = Physics.RaycastAll(p + Vector3.up * 1500f, Vector3.down, 3000f, -1, QueryTriggerInteraction.Ignore);
-        foreach (var h in all)
+        foreach (var h in Physics.RaycastAll(p + Vector3.up * 1500f, Vector3.down, 3000f, -1, QueryTriggerInteraction.Ignore))
         {
             // The launcher's own colliders, triggers and anything on a rigidbody are never taken
             // as ground.
@@ -262,7 +261,7 @@ internal sealed class ConsoleDriver
                 if (Mathf.Abs(eleDev) > 3f) _anim.SetFloat("ElevSpeed", Mathf.Clamp(-eleDev / SlowBand, -1f, 1f));
             }
 
-            // DRUM: the signed knob turn maps onto the range.
+            // The signed knob turn maps onto the range.
             var q = Quaternion.Inverse(_knobRest) * _knobRange.localRotation;
             q.ToAngleAxis(out float ang, out Vector3 ax);
             if (ang > 180f) ang -= 360f;
@@ -270,7 +269,7 @@ internal sealed class ConsoleDriver
             // The knob spans ±135° and maps linearly, and reversed, onto 200 to 3000 m. For
             // example +135° gives 200 m, 0° gives 1600 m and -135° gives 3000 m, and turns past
             // either end clamp.
-            _rangeM = Mathf.Lerp(200f, 3000f, Mathf.InverseLerp(YawMax, -135f, dev));
+            _rangeM = Mathf.Lerp(200f, 3000f, Mathf.InverseLerp(135f, -135f, dev));
         }
         else
             _rangeM = RangeBins[Mathf.Clamp(_anim.GetInteger("Range"), 0, 5)];
@@ -381,9 +380,9 @@ internal sealed class ConsoleDriver
         {
             _nextLink = Time.unscaledTime + 0.2f;
             _radarTruck = Trucks.NearestRadar(Root.position, 1500f);
-            // 1e6 is RadarLinkRange squared. A truck is found out to 1500 m but links only within
-            // 1000 m with its radar up. This is refreshed five times a second.
-            _linked = _radarTruck != null && _radarTruck.RadarUp && (_radarTruck.Root.position - Root.position).sqrMagnitude < 1e6f;
+            // A truck is found out to 1500 m but links only within 1000 m with its radar up. This is
+            // refreshed five times a second.
+            _linked = _radarTruck != null && _radarTruck.RadarUp && (_radarTruck.Root.position - Root.position).sqrMagnitude < RadarLinkRange * RadarLinkRange;
         }
         // A truck destroyed since the last refresh is treated as absent.
         var t = _radarTruck is { Gone: false } ? _radarTruck : null;
@@ -447,7 +446,7 @@ internal sealed class ConsoleDriver
         // here, not the launcher's local frame.
         int i = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, 360f) / 45f) % 8;
         // Metres over 1000 give km, so 2500 m prints "2.5 KM".
-        return $"{new Vector2(d.x, d.z).magnitude / RadarLinkRange:F1} KM {dirs[i]}";
+        return $"{new Vector2(d.x, d.z).magnitude / 1000f:F1} KM {dirs[i]}";
     }
 
     // A round counts as flying while its Missile object is active.
@@ -558,8 +557,7 @@ internal sealed class ConsoleDriver
         // applies, and 1 or 2 falls to AUTO.
         if ((flying || sel == 1 || sel == 2) && _rigs[mine].Missile.gameObject.activeInHierarchy)
         {
-            var rm = _rigs[mine].Missile;
-            return rm.Find(sel == 2 ? "CamChase" : "CamNose");
+            return _rigs[mine].Missile.Find(sel == 2 ? "CamChase" : "CamNose");
         }
         switch (sel)
         {
@@ -723,8 +721,7 @@ internal sealed class ConsoleDriver
 
         if (_anim.GetBool("Manual"))
         {
-            var p0 = TargetPoint();
-            var p = Root.InverseTransformPoint(p0);
+            var p = Root.InverseTransformPoint(TargetPoint());
             int cx = Mathf.RoundToInt((p.x / MapHalf * 0.5f + 0.5f) * ctx.W);
             int cz = Mathf.RoundToInt((p.z / MapHalf * 0.5f + 0.5f) * ctx.H);
             ctx.Line(cx - 4, cz, cx + 4, cz, Red); ctx.Line(cx, cz - 4, cx, cz + 4, Red);
