@@ -88,7 +88,7 @@ internal sealed class Truck
 	private float _steer;
 	private float _holdB;
 	private bool _hornDown;
-	private bool _can;
+	private bool _canDrive;
 	private Vector3 _wheelAxis = Vector3.up;
 	private float _nextDash;
 	private float _sendPose;
@@ -838,7 +838,7 @@ internal sealed class Truck
 			return;
 		}
 		bool can = CanDrive(out _message);
-		_can = can;
+		_canDrive = can;
 		// A frame-rate-independent easing for the triggers. At 90 Hz (dt ≈ 0.011 s), k ≈ 0.105.
 		float k = 1f - Mathf.Exp(-10f * dt);
 		float gas = can ? Mathf.Clamp01(right.GetPrimaryInteractionButtonAxis()) : 0f;
@@ -1147,7 +1147,7 @@ internal sealed class Truck
 		// By default there is no gas, full brake and no steering.
 		float gas = 0f, brake = 1f, steer = 0f;
 		// Only a seated driver who may drive can reverse.
-		Sim.AllowReverse = IAmDriver && _can;
+		Sim.AllowReverse = IAmDriver && _canDrive;
 		if (IAmDriver)
 		{
 			gas = _gas;
@@ -1174,7 +1174,7 @@ internal sealed class Truck
 			_brake = brake;
 		}
 		// While blocked and stopped, the sim is not stepped. The body is held at its current pose.
-		if (IAmDriver && !_can && Mathf.Abs(Sim.Speed) < 0.05f)
+		if (IAmDriver && !_canDrive && Mathf.Abs(Sim.Speed) < 0.05f)
 		{
 			Sim.Speed = 0f;
 			if (!_rb.isKinematic)
@@ -1332,7 +1332,7 @@ internal sealed class Truck
 		_drawn = key;
 		Canvas c = _tablet;
 		c.Clear();
-		c.Fill(0, 0, 540, 300, new Color32(14, 18, 24, 255));
+		c.Fill(0, 0, c.W, c.H, new Color32(14, 18, 24, 255));
 		c.Text(status.Length > 22 ? status.Substring(0, 22) : status, 10, 284, col, 2);
 		int cw = 90;
 		int ch = 65;
